@@ -122,7 +122,7 @@ public class SshTerminalControl : Grid, ISessionControl
 
     public async void Connect()
     {
-        if (_sessionDisposed || _connectPending || Status != ConnectionStatus.Idle || _buffer == null) return;
+        if (_sessionDisposed || _connectPending || Status is not (ConnectionStatus.Idle or ConnectionStatus.Disconnected) || _buffer == null) return;
         _connectPending = true;
         SetStatus(ConnectionStatus.Connecting);
         _buffer.Feed($"Connecting to {_profile.Host}:{_profile.Port}…\r\n");
@@ -138,34 +138,7 @@ public class SshTerminalControl : Grid, ISessionControl
         {
             var (client, shell) = await Task.Run(() =>
             {
-                var methods = new List<AuthenticationMethod>();
-                if (!string.IsNullOrWhiteSpace(keyPath))
-                {
-                    methods.Add(new PrivateKeyAuthenticationMethod(username, new PrivateKeyFile(keyPath)));
-                }
-
-                if (password != null)
-                {
-                    methods.Add(new PasswordAuthenticationMethod(username, password));
-
-                    // Many servers offer keyboard-interactive instead of plain password auth.
-                    var kbd = new KeyboardInteractiveAuthenticationMethod(username);
-                    kbd.AuthenticationPrompt += (_, args) =>
-                    {
-                        foreach (var prompt in args.Prompts)
-                            prompt.Response = password;
-                    };
-                    methods.Add(kbd);
-                }
-
-                if (methods.Count == 0)
-                    throw new SshAuthenticationException(
-                        "No credentials available — save a password or a private key for this connection.");
-
-                var connectionInfo = new ConnectionInfo(host, port, username, methods.ToArray())
-                {
-                    Timeout = TimeSpan.FromSeconds(20)
-                };
+                var connectionInfo = SshLogin.CreateConnectionInfo(host, port, username, password, keyPath);
 
                 var client = new SshClient(connectionInfo);
                 client.Connect();
@@ -235,7 +208,7 @@ public class SshTerminalControl : Grid, ISessionControl
             Dispatcher.BeginInvoke(() => OnConnectionLost(message));
             return;
         }
-        if (_sessionDisposed || Status == ConnectionStatus.Idle) return;
+        if (_sessionDisposed || Status is ConnectionStatus.Idle or ConnectionStatus.Disconnected) return;
         TearDownConnection();
         SetStatus(ConnectionStatus.Disconnected);
         Disconnected?.Invoke(0, message);

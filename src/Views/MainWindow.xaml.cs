@@ -37,9 +37,11 @@ public partial class MainWindow : Window
 
     public MainWindow(ConfigStore store, LicensingService licensing)
     {
+        // Set before InitializeComponent: the collapsed strip binds it by ElementName, and the
+        // window raises no change for it.
+        ToggleSidebarCommand = new RelayCommand(() => SetSidebarCollapsed(!_sidebarCollapsed));
         InitializeComponent();
         _store = store;
-        ToggleSidebarCommand = new RelayCommand(() => SetSidebarCollapsed(!_sidebarCollapsed));
         _vm = new MainViewModel(store, new DialogService(this), licensing);
         DataContext = _vm;
 
@@ -198,6 +200,12 @@ public partial class MainWindow : Window
         {
             _vm.MoveConnection(conn, folder);
         }
+    }
+
+    private void ConnectionRow_MouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ClickCount == 2 && sender is FrameworkElement { DataContext: ConnectionItemViewModel conn })
+            _vm.Connect(conn);
     }
 
     // ---------------- drag & drop ----------------

@@ -505,6 +505,7 @@ public class TerminalBuffer
             _screen[CursorRow] = BlankLine(Cols, _bg);
         }
         CursorCol = 0;
+        _pendingWrap = false;
     }
 
     private void DeleteLines(int n)
@@ -518,6 +519,7 @@ public class TerminalBuffer
             _screen[_regionBottom] = BlankLine(Cols, _bg);
         }
         CursorCol = 0;
+        _pendingWrap = false;
     }
 
     private void InsertChars(int n)
@@ -590,9 +592,12 @@ public class TerminalBuffer
         var oldScreen = _screen;
         // The visible alternate screen never feeds history, but the hidden main screen does when
         // it shrinks.
-        _screen = ResizeScreen(oldScreen, cols, rows, pushToScrollback: !AlternateScreenActive);
+        int cursorRow = CursorRow;
+        _screen = ResizeScreen(oldScreen, cols, rows, pushToScrollback: !AlternateScreenActive, ref cursorRow);
+        CursorRow = cursorRow;
+        // The hidden main screen shifts by its own saved cursor row, not the alternate screen's.
         if (_mainScreen != null)
-            _mainScreen = ResizeScreen(_mainScreen, cols, rows, pushToScrollback: true);
+            _mainScreen = ResizeScreen(_mainScreen, cols, rows, pushToScrollback: true, ref _mainRow);
 
         Cols = cols;
         Rows = rows;
@@ -605,7 +610,7 @@ public class TerminalBuffer
     }
 
     private TerminalCell[][] ResizeScreen(
-        TerminalCell[][] old, int cols, int rows, bool pushToScrollback)
+        TerminalCell[][] old, int cols, int rows, bool pushToScrollback, ref int cursorRow)
     {
         int oldRows = old.Length;
         var result = new TerminalCell[rows][];
@@ -613,7 +618,7 @@ public class TerminalBuffer
         // cursor needs. Example: 24 rows to 20 with the cursor on row 22 gives shift = min(4, 3) =
         // 3, so three lines go to scrollback and the cursor lands on row 19. With the cursor on
         // row 5 the shift is 0 and the bottom rows are cut instead.
-        int shift = Math.Max(0, Math.Min(oldRows - rows, CursorRow + 1 - rows));
+        int shift = Math.Max(0, Math.Min(oldRows - rows, cursorRow + 1 - rows));
         if (pushToScrollback)
         {
             for (int r = 0; r < shift; r++)
@@ -623,7 +628,7 @@ public class TerminalBuffer
                     _scrollback.RemoveAt(0);
             }
         }
-        CursorRow -= shift;
+        cursorRow -= shift;
         for (int r = 0; r < rows; r++)
         {
             int src = r + shift;

@@ -1,0 +1,12 @@
+namespace Mrdp.Models;
+
+public enum ConnectionProtocol
+{
+    Rdp,
+    Ssh,
+    Sftp,
+    Ftp,
+    MySql,
+    Postgres,
+    SqlServer
+}

@@ -1,0 +1,47 @@
+using FluentFTP.Exceptions;
+using Mrdp.Models;
+using Mrdp.Services;
+using Renci.SshNet.Common;
+
+namespace Mrdp.Tests;
+
+/// <summary>Against the sshd and FTP server that tests/run-tests.sh starts, whose home holds docs/ and readme.txt.</summary>
+public class RemoteFileBrowserTests
+{
+    [Theory]
+    [InlineData(ConnectionProtocol.Sftp)]
+    [InlineData(ConnectionProtocol.Ftp)]
+    public void TheHomeFolderListsFoldersFirstAndOpensAndGoesUp(ConnectionProtocol protocol)
+    {
+        using var browser = new RemoteFileBrowser(TestServers.Profile(protocol), TestServers.Password);
+        browser.Connect();
+        var home = browser.CurrentPath;
+
+        var entries = browser.List();
+        // The user's shell dotfiles sit beside them.
+        var visible = entries.Where(e => !e.Name.StartsWith('.')).ToList();
+        Assert.Equal(new[] { ("docs", true), ("readme.txt", false) }, visible.Select(e => (e.Name, e.IsDirectory)));
+        Assert.Equal("docs", entries[0].Name);
+        Assert.Null(visible[0].Size);
+        Assert.Equal("RDP Engine test file\n".Length, visible[1].Size);
+
+        var inside = browser.Open("docs");
+        Assert.Equal("notes.txt", Assert.Single(inside).Name);
+        Assert.Equal(home.TrimEnd('/') + "/docs", browser.CurrentPath);
+
+        Assert.Equal(entries, browser.Up());
+        Assert.Equal(home, browser.CurrentPath);
+    }
+
+    [Theory]
+    [InlineData(ConnectionProtocol.Sftp, typeof(SshAuthenticationException), "Permission denied")]
+    [InlineData(ConnectionProtocol.Ftp, typeof(FtpAuthenticationException), "Authentication failed")]
+    public void AWrongPasswordFailsWithTheServersMessage(ConnectionProtocol protocol, Type expected, string message)
+    {
+        using var browser = new RemoteFileBrowser(TestServers.Profile(protocol), "wrong password");
+
+        var error = Assert.Throws(expected, browser.Connect);
+
+        Assert.Contains(message, error.Message);
+    }
+}
