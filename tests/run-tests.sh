@@ -70,4 +70,6 @@ wait_for_port "$FTP_PORT"
 
 export MRDP_TEST_PASSWORD="$TEST_PASSWORD" MRDP_TEST_USER="$TEST_USER" \
     MRDP_TEST_SSH_PORT="$SSH_PORT" MRDP_TEST_FTP_PORT="$FTP_PORT"
-dotnet test Mrdp.sln
+# dotnet test builds only the test project, so the app is built with the solution first.
+dotnet build Mrdp.sln
+dotnet test Mrdp.sln --no-build
