@@ -109,7 +109,7 @@ public class SessionTests
     }
 
     [Fact]
-    public void TheEditorRefusesUnknownSchemesAndAnEmptyHost()
+    public void TheEditorRefusesUnknownSchemesAndWritesTheProfileOnlyWithAHost()
     {
         var profile = new ConnectionProfile { Name = "old", Host = "old.local" };
         var editor = new ConnectionEditorViewModel(profile, Array.Empty<ConnectionGroup>(), isNew: false);
@@ -124,5 +124,10 @@ public class SessionTests
         editor.Host = "new.local";
         Assert.True(editor.TryApply(""));
         Assert.Equal(("old", "new.local"), (profile.Name, profile.Host));
+
+        var fresh = new ConnectionProfile();
+        var creator = new ConnectionEditorViewModel(fresh, Array.Empty<ConnectionGroup>(), isNew: true) { Host = "fresh.local" };
+        Assert.True(creator.TryApply(""));
+        Assert.Equal("fresh.local", fresh.Name);
     }
 }

@@ -3,7 +3,8 @@ using Mrdp.Services;
 
 namespace Mrdp.Tests;
 
-public class SettingsTests
+/// <summary>What the program loads at start: the settings and the cached licence.</summary>
+public class StartupTests
 {
     [Fact]
     public void SavedSettingsLoadAgainWithFoldersCommandsAndSidebarState()
