@@ -209,7 +209,7 @@ public partial class MainViewModel : ObservableObject
         // Read before the removal, which may already clear a bound selection.
         bool wasActive = ReferenceEquals(ActiveSession, session);
         Sessions.RemoveAt(index);
-        if (wasActive || ReferenceEquals(ActiveSession, session))
+        if (wasActive)
             ActiveSession = Sessions.Count == 0 ? null : Sessions[Math.Min(index, Sessions.Count - 1)];
     }
 
