@@ -644,8 +644,10 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
         if (e.Column is DataGridTextColumn textColumn)
         {
             // An explicit indexer binding keeps column names with dots, brackets or spaces from
-            // being read as a property path.
-            textColumn.Binding = new System.Windows.Data.Binding($"[{e.PropertyName}]");
+            // being read as a property path; each character is escaped with ^ so commas, brackets,
+            // a leading parenthesis and white space at the ends stay part of the one key.
+            var key = string.Concat(e.PropertyName.Select(c => $"^{c}"));
+            textColumn.Binding = new System.Windows.Data.Binding($"[{key}]");
         }
         // Caps wide text columns so one long value can't push the rest of the grid off screen.
         e.Column.MaxWidth = 480;

@@ -77,11 +77,25 @@ public class DatabaseExplorerTests
     }
 
     [Fact]
+    public async Task MySqlZeroDatesReadWithoutThrowing()
+    {
+        await using var connection = DatabaseConnectionFactory.Create(TestServers.Profile(ConnectionProtocol.MySql), TestServers.Password);
+        await connection.OpenAsync();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT CAST('0000-00-00' AS DATE)";
+        await using var reader = await command.ExecuteReaderAsync();
+        Assert.True(await reader.ReadAsync());
+        var values = new object?[1];
+        reader.GetValues(values);
+        Assert.Equal("0000-00-00", values[0]!.ToString());
+    }
+
+    [Fact]
     public void SqlServerStatementsAndConnectionSettings()
     {
         var node = new DbNode { Kind = DbNodeKind.Table, Database = "shop", Schema = "dbo", ObjectName = "a]b" };
-        Assert.Equal("[dbo].[a]]b]", DatabaseExplorer.QualifiedName(ConnectionProtocol.SqlServer, node));
-        Assert.Equal("SELECT TOP (100) * FROM [dbo].[a]]b];", DatabaseExplorer.BuildSelectTop(ConnectionProtocol.SqlServer, node, 100));
+        Assert.Equal("[shop].[dbo].[a]]b]", DatabaseExplorer.QualifiedName(ConnectionProtocol.SqlServer, node));
+        Assert.Equal("SELECT TOP (100) * FROM [shop].[dbo].[a]]b];", DatabaseExplorer.BuildSelectTop(ConnectionProtocol.SqlServer, node, 100));
         Assert.False(DatabaseExplorer.RequiresReconnectToBrowse(ConnectionProtocol.SqlServer));
         Assert.True(DatabaseExplorer.RequiresReconnectToBrowse(ConnectionProtocol.Postgres));
 

@@ -29,6 +29,7 @@ public static class DatabaseConnectionFactory
                     Port = (uint)profile.Port,
                     UserID = profile.Username,
                     Password = password ?? "",
+                    AllowZeroDateTime = true,
                 };
                 if (profile.Database.Length > 0) mysql.Database = profile.Database;
                 return new MySqlConnection(mysql.ConnectionString);

@@ -97,11 +97,12 @@ public static class DatabaseExplorer
         }).ToList();
     }
 
-    /// <summary>`db`.`t` for MySQL, "schema"."t" for PostgreSQL, [schema].[t] for SQL Server.</summary>
+    /// <summary>`db`.`t` for MySQL, "schema"."t" for PostgreSQL, [db].[schema].[t] for SQL Server.</summary>
     public static string QualifiedName(ConnectionProtocol protocol, DbNode node)
     {
         var container = protocol == ConnectionProtocol.MySql ? node.Database : node.Schema ?? "";
-        return $"{Quote(protocol, container)}.{Quote(protocol, node.ObjectName)}";
+        var name = $"{Quote(protocol, container)}.{Quote(protocol, node.ObjectName)}";
+        return protocol == ConnectionProtocol.SqlServer ? $"{Quote(protocol, node.Database)}.{name}" : name;
     }
 
     public static string BuildSelectTop(ConnectionProtocol protocol, DbNode node, int count) =>
