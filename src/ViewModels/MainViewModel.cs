@@ -94,9 +94,6 @@ public partial class MainViewModel : ObservableObject
     private void EditConnection(ConnectionItemViewModel connection)
     {
         if (!_dialogs.EditConnection(connection.Profile, ModelGroups(), isNew: false)) return;
-        // Replacing the row with itself redraws it with the edited name.
-        if (GroupOf(connection) is { } folder)
-            folder.Connections[folder.Connections.IndexOf(connection)] = connection;
         Save();
     }
 
@@ -189,7 +186,7 @@ public partial class MainViewModel : ObservableObject
         var profile = connection.Profile;
         string? password = null;
         // The RDP client asks for credentials itself.
-        if (profile.Protocol != ConnectionProtocol.Rdp && string.IsNullOrEmpty(profile.EncryptedPassword)
+        if (profile.Protocol != ConnectionProtocol.Rdp && PasswordProtector.Unprotect(profile.EncryptedPassword) == null
             && string.IsNullOrWhiteSpace(profile.PrivateKeyPath))
         {
             password = _dialogs.PromptPassword(profile.Name, $"Password for {profile.Username}@{profile.Host}:");
@@ -231,9 +228,14 @@ public partial class MainViewModel : ObservableObject
     private void EditCommand(SavedCommand command)
     {
         if (!_dialogs.EditCommand(command, isNew: false)) return;
-        // Replacing the item with itself redraws it with the edited name.
+        // A replace with the same item would keep the old row; removing and inserting it again
+        // redraws it with the edited name.
         int index = Commands.IndexOf(command);
-        if (index >= 0) Commands[index] = command;
+        if (index >= 0)
+        {
+            Commands.RemoveAt(index);
+            Commands.Insert(index, command);
+        }
         Save();
     }
 

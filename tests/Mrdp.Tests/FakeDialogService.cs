@@ -7,6 +7,7 @@ namespace Mrdp.Tests;
 internal sealed class FakeDialogService : IDialogService
 {
     public Func<ConnectionProfile, bool> EditConnectionAnswer { get; set; } = _ => false;
+    public Func<SavedCommand, bool> EditCommandAnswer { get; set; } = _ => false;
     public string? PromptAnswer { get; set; }
     public string? PasswordAnswer { get; set; }
     public bool ConfirmAnswer { get; set; } = true;
@@ -17,7 +18,7 @@ internal sealed class FakeDialogService : IDialogService
     public bool EditConnection(ConnectionProfile profile, IReadOnlyList<ConnectionGroup> groups, bool isNew) =>
         EditConnectionAnswer(profile);
 
-    public bool EditCommand(SavedCommand command, bool isNew) => false;
+    public bool EditCommand(SavedCommand command, bool isNew) => EditCommandAnswer(command);
     public string? Prompt(string title, string label, string initial = "") => PromptAnswer;
     public string? PromptPassword(string title, string label) => PasswordAnswer;
     public bool Confirm(string title, string message) => ConfirmAnswer;

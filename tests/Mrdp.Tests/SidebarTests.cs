@@ -126,6 +126,34 @@ public class SidebarTests
     }
 
     [Fact]
+    public void SavedCommandsJoinOnOkAreEditedInPlaceAndGoOnlyAfterConfirmation()
+    {
+        _dialogs.EditCommandAnswer = c => { c.CommandText = "ignored"; return false; };
+        _vm.NewCommandCommand.Execute(null);
+        Assert.Empty(_vm.Commands);
+
+        foreach (var text in new[] { "uptime", "df -h" })
+        {
+            _dialogs.EditCommandAnswer = c => { c.CommandText = c.Name = text; return true; };
+            _vm.NewCommandCommand.Execute(null);
+        }
+        var actions = new List<System.Collections.Specialized.NotifyCollectionChangedAction>();
+        _vm.Commands.CollectionChanged += (_, e) => actions.Add(e.Action);
+        _dialogs.EditCommandAnswer = c => { c.Name = "load"; return true; };
+        _vm.EditCommandCommand.Execute(_vm.Commands[0]);
+        // A Replace with the same item would leave the list showing the old name.
+        Assert.DoesNotContain(System.Collections.Specialized.NotifyCollectionChangedAction.Replace, actions);
+        Assert.Equal(new[] { "load", "df -h" }, _store.Config.Commands.Select(c => c.Name));
+
+        _dialogs.ConfirmAnswer = false;
+        _vm.DeleteCommandCommand.Execute(_vm.Commands[0]);
+        Assert.Equal(2, _vm.Commands.Count);
+        _dialogs.ConfirmAnswer = true;
+        _vm.DeleteCommandCommand.Execute(_vm.Commands[0]);
+        Assert.Equal("df -h", Assert.Single(_store.Config.Commands).Name);
+    }
+
+    [Fact]
     public void FolderNamesIgnoreAnEmptyOrCancelledAnswer()
     {
         var b = Group("B");

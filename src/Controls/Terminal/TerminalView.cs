@@ -57,10 +57,10 @@ public class TerminalView : FrameworkElement
 
     public int MaxScrollOffset => _buffer?.ScrollbackCount ?? 0;
 
-    /// <summary>Lines scrolled back into history; 0 shows the live screen.</summary>
+    /// <summary>Lines scrolled back into history; 0 shows the live screen. Read clamped, as the history may have shrunk.</summary>
     public int ScrollOffset
     {
-        get => _scrollOffset;
+        get => Math.Min(_scrollOffset, MaxScrollOffset);
         set
         {
             var clamped = Math.Clamp(value, 0, MaxScrollOffset);
@@ -113,7 +113,7 @@ public class TerminalView : FrameworkElement
 
     private (int Line, int Col) HitTest(Point point)
     {
-        int top = _buffer!.ScrollbackCount - _scrollOffset;
+        int top = _buffer!.ScrollbackCount - ScrollOffset;
         int row = Math.Clamp((int)(point.Y / CellHeight), 0, _buffer.Rows - 1);
         int col = Math.Clamp((int)(point.X / CellWidth), 0, _buffer.Cols - 1);
         return (top + row, col);
@@ -146,12 +146,12 @@ public class TerminalView : FrameworkElement
         dc.DrawRectangle(BrushFor(TerminalBackground), null, new Rect(RenderSize));
         if (_buffer == null) return;
 
-        int top = _buffer.ScrollbackCount - _scrollOffset;
+        int top = _buffer.ScrollbackCount - ScrollOffset;
         var selection = SelectionRange();
         for (int row = 0; row < _buffer.Rows; row++)
             DrawLine(dc, _buffer.GetLine(top + row), top + row, row * CellHeight, selection);
 
-        if (_buffer.CursorVisible && _scrollOffset == 0)
+        if (_buffer.CursorVisible && ScrollOffset == 0)
         {
             var cursor = Color.FromArgb(0x99, DefaultForeground.R, DefaultForeground.G, DefaultForeground.B);
             dc.DrawRectangle(BrushFor(cursor), null, new Rect(
