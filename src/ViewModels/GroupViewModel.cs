@@ -7,6 +7,8 @@ namespace Mrdp.ViewModels;
 /// <summary>A sidebar folder over its saved <see cref="ConnectionGroup"/>.</summary>
 public partial class GroupViewModel : ObservableObject
 {
+    private readonly ConnectionGroup _model;
+
     [ObservableProperty]
     private string _name;
 
@@ -15,14 +17,12 @@ public partial class GroupViewModel : ObservableObject
 
     public GroupViewModel(ConnectionGroup model, GroupViewModel? parent)
     {
-        Model = model;
+        _model = model;
         Parent = parent;
         _name = model.Name;
         foreach (var sub in model.SubGroups) SubGroups.Add(new GroupViewModel(sub, this));
         foreach (var profile in model.Connections) Connections.Add(new ConnectionItemViewModel(profile));
     }
-
-    public ConnectionGroup Model { get; }
 
     /// <summary>Null for a top-level folder.</summary>
     public GroupViewModel? Parent { get; set; }
@@ -42,9 +42,9 @@ public partial class GroupViewModel : ObservableObject
     /// <summary>Writes the folder's current contents, at every level, back into its model.</summary>
     public ConnectionGroup ToModel()
     {
-        Model.Name = Name;
-        Model.SubGroups = SubGroups.Select(g => g.ToModel()).ToList();
-        Model.Connections = Connections.Select(c => c.Profile).ToList();
-        return Model;
+        _model.Name = Name;
+        _model.SubGroups = SubGroups.Select(g => g.ToModel()).ToList();
+        _model.Connections = Connections.Select(c => c.Profile).ToList();
+        return _model;
     }
 }

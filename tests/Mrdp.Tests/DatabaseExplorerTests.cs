@@ -79,8 +79,7 @@ public class DatabaseExplorerTests
     [Fact]
     public async Task MySqlZeroDatesReadWithoutThrowing()
     {
-        await using var connection = DatabaseConnectionFactory.Create(TestServers.Profile(ConnectionProtocol.MySql), TestServers.Password);
-        await connection.OpenAsync();
+        await using var connection = await OpenAsync(ConnectionProtocol.MySql);
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT CAST('0000-00-00' AS DATE)";
         await using var reader = await command.ExecuteReaderAsync();

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using Mrdp.Models;
 using Mrdp.Services;
 using Mrdp.ViewModels;
@@ -137,12 +138,12 @@ public class SidebarTests
             _dialogs.EditCommandAnswer = c => { c.CommandText = c.Name = text; return true; };
             _vm.NewCommandCommand.Execute(null);
         }
-        var actions = new List<System.Collections.Specialized.NotifyCollectionChangedAction>();
+        var actions = new List<NotifyCollectionChangedAction>();
         _vm.Commands.CollectionChanged += (_, e) => actions.Add(e.Action);
         _dialogs.EditCommandAnswer = c => { c.Name = "load"; return true; };
         _vm.EditCommandCommand.Execute(_vm.Commands[0]);
         // A Replace with the same item would leave the list showing the old name.
-        Assert.DoesNotContain(System.Collections.Specialized.NotifyCollectionChangedAction.Replace, actions);
+        Assert.DoesNotContain(NotifyCollectionChangedAction.Replace, actions);
         Assert.Equal(new[] { "load", "df -h" }, _store.Config.Commands.Select(c => c.Name));
 
         _dialogs.ConfirmAnswer = false;
