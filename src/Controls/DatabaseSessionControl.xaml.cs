@@ -73,10 +73,11 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
         var product = DatabaseConnectionFactory.DisplayName(_profile.Protocol);
         ShowStatus($"Connecting to {product} at {_profile.Host}…");
         TreePlaceholder.Text = "Connecting…";
+        DbConnection? connection = null;
         try
         {
             DisposeConnection();
-            var connection = DatabaseConnectionFactory.Create(_profile, _password);
+            connection = DatabaseConnectionFactory.Create(_profile, _password);
             // The open is limited to 25 seconds; reaching the limit throws
             // OperationCanceledException, which Concise reports as a timeout.
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25)))
@@ -101,6 +102,8 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
         }
         catch (Exception ex) when (IsExpected(ex))
         {
+            // A connection that failed to open was never stored, so it is closed here.
+            if (connection != _connection) connection?.Dispose();
             DisposeConnection();
             SetStatus(ConnectionStatus.Disconnected);
             // -1 marks a failed connect, while ConnectionLost reports 0.
@@ -361,6 +364,7 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
         }
         ShowStatus($"Switching to {database}…");
         DatabasePicker.IsEnabled = false;
+        DbConnection? connection = null;
         try
         {
             if (DatabaseExplorer.RequiresReconnectToBrowse(_profile.Protocol))
@@ -369,7 +373,7 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
                 // swap — keeps the old one usable if the switch fails.
                 var profile = _profile.Clone();
                 profile.Database = database;
-                var connection = DatabaseConnectionFactory.Create(profile, _password);
+                connection = DatabaseConnectionFactory.Create(profile, _password);
                 using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(25)))
                 {
                     await connection.OpenAsync(timeout.Token);
@@ -381,6 +385,12 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
                 try
                 {
                     DisposeConnection();
+                    // The tab can close while the new connection opens; it is then closed, not stored.
+                    if (_sessionDisposed)
+                    {
+                        connection.Dispose();
+                        return;
+                    }
                     _connection = connection;
                 }
                 finally
@@ -402,6 +412,8 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
         }
         catch (Exception ex) when (IsExpected(ex))
         {
+            // A new connection that failed to open was never swapped in, so it is closed here.
+            if (connection != _connection) connection?.Dispose();
             ShowStatus($"Could not switch database: {ex.Message}", isError: true);
             // Puts the picker back on the database still in use without re-entering
             // SwitchDatabaseAsync through the selection event.

@@ -54,7 +54,10 @@ public class RdpSessionControl : WindowsFormsHost, ISessionControl
             // Size changes before the session is connected are ignored; the OnConnected handler
             // starts the timer itself once the connection is up.
             if (Status == ConnectionStatus.Connected)
+            {
+                _resizeTimer.Stop();
                 _resizeTimer.Start();
+            }
         };
     }
 

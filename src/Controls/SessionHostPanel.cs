@@ -17,7 +17,8 @@ public class SessionHostPanel : Grid
     {
         if (control is not ISessionControl)
             throw new ArgumentException("Session controls must implement ISessionControl.", nameof(control));
-        // An existing id is overwritten in the map, but the earlier control stays in Children.
+        // A control already under this id is removed and disposed, so its connection does not live on.
+        RemoveSession(sessionId);
         _controls[sessionId] = control;
         Children.Add(control);
     }

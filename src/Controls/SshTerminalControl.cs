@@ -141,10 +141,20 @@ public class SshTerminalControl : Grid, ISessionControl
                 var connectionInfo = SshLogin.CreateConnectionInfo(host, port, username, password, keyPath);
 
                 var client = new SshClient(connectionInfo);
-                client.Connect();
-                var shell = client.CreateShellStream("xterm-256color",
-                    (uint)cols, (uint)rows, 0, 0, 8192);
-                return (client, shell);
+                SshLogin.VerifyHostKey(client, host, port);
+                try
+                {
+                    client.Connect();
+                    var shell = client.CreateShellStream("xterm-256color",
+                        (uint)cols, (uint)rows, 0, 0, 8192);
+                    return (client, shell);
+                }
+                catch
+                {
+                    // A failed login or shell leaves no client behind.
+                    client.Dispose();
+                    throw;
+                }
             });
 
             if (_sessionDisposed)

@@ -34,6 +34,7 @@ public sealed class RemoteFileBrowser : IDisposable
         {
             _sftp = new SftpClient(SshLogin.CreateConnectionInfo(
                 _profile.Host, _profile.Port, _profile.Username, _password, _profile.PrivateKeyPath));
+            SshLogin.VerifyHostKey(_sftp, _profile.Host, _profile.Port);
             _sftp.Connect();
             CurrentPath = _sftp.WorkingDirectory;
         }

@@ -8,6 +8,9 @@ namespace Mrdp.Tests;
 /// <summary>Against the sshd and FTP server that tests/run-tests.sh starts, whose home holds docs/ and readme.txt.</summary>
 public class RemoteFileBrowserTests
 {
+    public RemoteFileBrowserTests() =>
+        SshLogin.KnownHostsPath = Path.Combine(TestServers.TempFolder(), "known_hosts");
+
     [Theory]
     [InlineData(ConnectionProtocol.Sftp)]
     [InlineData(ConnectionProtocol.Ftp)]
@@ -43,5 +46,21 @@ public class RemoteFileBrowserTests
         var error = Assert.Throws(expected, browser.Connect);
 
         Assert.Contains(message, error.Message);
+    }
+
+    [Fact]
+    public void TheHostKeyIsSavedOnTheFirstLoginAndADifferentKeyIsRefused()
+    {
+        using (var first = new RemoteFileBrowser(TestServers.Profile(ConnectionProtocol.Sftp), TestServers.Password))
+            first.Connect();
+        var saved = Assert.Single(File.ReadAllLines(SshLogin.KnownHostsPath)).Split(' ');
+        Assert.Equal($"[{TestServers.Host}]:{TestServers.Profile(ConnectionProtocol.Sftp).Port}", saved[0]);
+
+        File.WriteAllText(SshLogin.KnownHostsPath, $"{saved[0]} {saved[1]} {Convert.ToBase64String(new byte[51])}\n");
+        using var second = new RemoteFileBrowser(TestServers.Profile(ConnectionProtocol.Sftp), TestServers.Password);
+
+        var error = Assert.Throws<SshConnectionException>(second.Connect);
+        Assert.False(second.IsConnected);
+        Assert.Contains("host key", error.Message, StringComparison.OrdinalIgnoreCase);
     }
 }
