@@ -8,7 +8,10 @@ public static class SshLogin
 {
     private static readonly object KnownHostsLock = new();
 
-    /// <summary>The host keys of servers logged in to before, one "host type key" line each, next to the settings.</summary>
+    /// <summary>
+    /// The host keys of servers logged in to before, one "host type key" line each, next to the
+    /// settings.
+    /// </summary>
     public static string KnownHostsPath { get; set; } = Path.Combine(ConfigStore.DefaultFolder, "known_hosts");
 
     /// <summary>

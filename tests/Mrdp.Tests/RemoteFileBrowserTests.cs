@@ -51,13 +51,16 @@ public class RemoteFileBrowserTests
     [Fact]
     public void TheHostKeyIsSavedOnTheFirstLoginAndADifferentKeyIsRefused()
     {
-        using (var first = new RemoteFileBrowser(TestServers.Profile(ConnectionProtocol.Sftp), TestServers.Password))
+        var profile = TestServers.Profile(ConnectionProtocol.Sftp);
+        using (var first = new RemoteFileBrowser(profile, TestServers.Password))
             first.Connect();
         var saved = Assert.Single(File.ReadAllLines(SshLogin.KnownHostsPath)).Split(' ');
-        Assert.Equal($"[{TestServers.Host}]:{TestServers.Profile(ConnectionProtocol.Sftp).Port}", saved[0]);
+        Assert.Equal($"[{profile.Host}]:{profile.Port}", saved[0]);
 
-        File.WriteAllText(SshLogin.KnownHostsPath, $"{saved[0]} {saved[1]} {Convert.ToBase64String(new byte[51])}\n");
-        using var second = new RemoteFileBrowser(TestServers.Profile(ConnectionProtocol.Sftp), TestServers.Password);
+        // The same server and key type with another key.
+        var otherKey = Convert.ToBase64String(new byte[51]);
+        File.WriteAllText(SshLogin.KnownHostsPath, $"{saved[0]} {saved[1]} {otherKey}\n");
+        using var second = new RemoteFileBrowser(profile, TestServers.Password);
 
         var error = Assert.Throws<SshConnectionException>(second.Connect);
         Assert.False(second.IsConnected);
