@@ -485,7 +485,7 @@ public partial class DatabaseSessionControl : UserControl, ISessionControl
             stopwatch.Stop();
             // A server error on a live connection only reports the message; a closed or broken
             // connection ends the session instead.
-            if (_connection is { State: System.Data.ConnectionState.Closed or System.Data.ConnectionState.Broken })
+            if (_connection is { State: ConnectionState.Closed or ConnectionState.Broken })
             {
                 ConnectionLost(ex.Message);
             }

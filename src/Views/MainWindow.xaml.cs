@@ -10,7 +10,6 @@ using Mrdp.Controls;
 using Mrdp.Models;
 using Mrdp.Services;
 using Mrdp.ViewModels;
-using Mrdp.Views;
 
 namespace Mrdp.Views;
 
@@ -26,7 +25,7 @@ public partial class MainWindow : Window
     /// Matches the 260 of the XAML column, so expanding before any resize restores the default
     /// width.
     /// </summary>
-    private System.Windows.GridLength _expandedSidebarWidth = new(260);
+    private GridLength _expandedSidebarWidth = new(260);
 
     // Drag & drop state
     private Point _dragStart;
@@ -155,7 +154,7 @@ public partial class MainWindow : Window
             // the 30 px strip to fit.
             SidebarColumn.MinWidth = 0;
             SidebarColumn.MaxWidth = 30;
-            SidebarColumn.Width = new System.Windows.GridLength(30);
+            SidebarColumn.Width = new GridLength(30);
             SidebarPanel.Visibility = Visibility.Collapsed;
             SidebarSplitter.Visibility = Visibility.Collapsed;
             CollapsedStrip.Visibility = Visibility.Visible;

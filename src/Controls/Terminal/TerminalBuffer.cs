@@ -18,9 +18,9 @@ public class TerminalBuffer
     /// <summary>
     /// -1 means the default colour, 0–255 a palette index, and bit 30 packed RGB.
     /// </summary>
-    private int _fg = -1, _bg = -1;
+    private int _fg = TerminalCell.DefaultColor, _bg = TerminalCell.DefaultColor;
     private CellFlags _flags;
-    private int _savedRow, _savedCol, _savedFg = -1, _savedBg = -1;
+    private int _savedRow, _savedCol, _savedFg = TerminalCell.DefaultColor, _savedBg = TerminalCell.DefaultColor;
     private CellFlags _savedFlags;
     private int _regionTop, _regionBottom;
     private bool _pendingWrap;
@@ -313,7 +313,7 @@ public class TerminalBuffer
             int code = p[i];
             switch (code)
             {
-                case 0: _fg = -1; _bg = -1; _flags = CellFlags.None; break;
+                case 0: _fg = TerminalCell.DefaultColor; _bg = TerminalCell.DefaultColor; _flags = CellFlags.None; break;
                 case 1: _flags |= CellFlags.Bold; break;
                 case 2: _flags |= CellFlags.Dim; break;
                 case 4: _flags |= CellFlags.Underline; break;
@@ -323,15 +323,15 @@ public class TerminalBuffer
                 case 24: _flags &= ~CellFlags.Underline; break;
                 case 27: _flags &= ~CellFlags.Inverse; break;
                 case >= 30 and <= 37: _fg = code - 30; break;
-                case 39: _fg = -1; break;
+                case 39: _fg = TerminalCell.DefaultColor; break;
                 case >= 40 and <= 47: _bg = code - 40; break;
-                case 49: _bg = -1; break;
+                case 49: _bg = TerminalCell.DefaultColor; break;
                 // Bright colours map to palette 8–15. Example: 91 gives 9.
                 case >= 90 and <= 97: _fg = code - 90 + 8; break;
                 case >= 100 and <= 107: _bg = code - 100 + 8; break;
                 case 38 or 48:
                 {
-                    int color = -1;
+                    int color = TerminalCell.DefaultColor;
                     // 38;5;n consumes two extra parameters and 38;2;r;g;b consumes four. If too
                     // few follow, the colour falls back to the default and the rest are read as
                     // ordinary SGR codes.
@@ -347,7 +347,7 @@ public class TerminalBuffer
                         int b = Math.Clamp(p[i + 4], 0, 255);
                         // Bit 30 marks a packed RGB value so it cannot clash with the default (-1)
                         // or a palette index (0–255). Example: 38;2;255;128;0 gives 0x40FF8000.
-                        color = (1 << 30) | (r << 16) | (g << 8) | b;
+                        color = TerminalCell.TrueColorFlag | (r << 16) | (g << 8) | b;
                         i += 4;
                     }
                     if (code == 38) _fg = color; else _bg = color;
@@ -363,7 +363,7 @@ public class TerminalBuffer
     {
         var screen = new TerminalCell[rows][];
         for (int r = 0; r < rows; r++)
-            screen[r] = BlankLine(cols, -1);
+            screen[r] = BlankLine(cols, TerminalCell.DefaultColor);
         return screen;
     }
 
@@ -573,7 +573,7 @@ public class TerminalBuffer
         // Drops any alternate screen without restoring the main one. Scrollback is kept.
         _screen = NewScreen(Cols, Rows);
         _mainScreen = null;
-        _fg = -1; _bg = -1; _flags = CellFlags.None;
+        _fg = TerminalCell.DefaultColor; _bg = TerminalCell.DefaultColor; _flags = CellFlags.None;
         _regionTop = 0; _regionBottom = Rows - 1;
         CursorVisible = true;
         ApplicationCursorKeys = false;
@@ -640,11 +640,11 @@ public class TerminalBuffer
                 int copy = Math.Min(cols, old[src].Length);
                 Array.Copy(old[src], line, copy);
                 for (int c = copy; c < cols; c++)
-                    line[c] = TerminalCell.Blank(-1);
+                    line[c] = TerminalCell.Blank(TerminalCell.DefaultColor);
                 result[r] = line;
             }
             else
-                result[r] = BlankLine(cols, -1);
+                result[r] = BlankLine(cols, TerminalCell.DefaultColor);
         }
         return result;
     }
